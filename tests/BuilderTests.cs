@@ -95,7 +95,7 @@ namespace GameOpsReporter.Tests
             {
                 using (var server = new ReportListener())
                 {
-                    await ReportListener.Send(new ErrorReport.Builder().SetAsanaIDs("w1", "p1"));
+                    await ReportListener.Send(Builder());
                     await ReportListener.Send(new ErrorReport.Builder());
 
                     Assert.Equal("{\"workspace\":\"w1\",\"project\":\"p1\",\"taskOwner\":null}", server.Received[0]["asanaID"].ToString(Newtonsoft.Json.Formatting.None));
