@@ -12,6 +12,7 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = 
 var app = builder.Build();
 Directory.CreateDirectory("reports");
 var count = Directory.GetFiles("reports").Length;
+var json = new JsonSerializerOptions { IncludeFields = true };
 
 app.MapPost("/error-reporter/GameOpsReporter", async (HttpRequest request) =>
 {
@@ -19,7 +20,7 @@ app.MapPost("/error-reporter/GameOpsReporter", async (HttpRequest request) =>
     DTO.ErrorData report;
     try
     {
-        report = JsonSerializer.Deserialize<DTO.ErrorData>(body, new JsonSerializerOptions { IncludeFields = true });
+        report = JsonSerializer.Deserialize<DTO.ErrorData>(body, json);
     }
     catch (JsonException)
     {
