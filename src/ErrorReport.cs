@@ -205,12 +205,13 @@ namespace GameOpsReporter
                     throw new Exception("Unable to load config file: " + CONFIG_FILE);
                 }
                 
-                asanaID = JsonUtility.FromJson<DTO.AsanaID>(configFile.text);
+                var configID = JsonUtility.FromJson<DTO.AsanaID>(configFile.text);
                 // FromJson on text that is not an object can yield null and fail here.
-                if (!IsIdValid(asanaID.workspace) || !IsIdValid(asanaID.project))
+                if (!IsIdValid(configID.workspace) || !IsIdValid(configID.project))
                 {
                     throw new Exception("Incorrect asana IDs in config file");
                 }
+                asanaID = configID;
             }
             
             private bool IsIdValid(string id)
@@ -265,7 +266,13 @@ namespace GameOpsReporter
             var tokenSource = cancellationToken;
         
             State = ReportState.SEND;
-            Result = await sender.SendErrorReport(errorData, tokenSource.Token);
+            var result = await sender.SendErrorReport(errorData, tokenSource.Token);
+            // A send replaced by a newer Send leaves Result and State to that one.
+            if (cancellationToken != null && cancellationToken != tokenSource)
+            {
+                return;
+            }
+            Result = result;
             // A cancelled send still gets a Result (the cancellation error message) before State
             // becomes CANCELED.
             State = (tokenSource.IsCancellationRequested ? ReportState.CANCELED : ReportState.DONE);

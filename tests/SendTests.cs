@@ -54,7 +54,7 @@ namespace GameOpsReporter.Tests
         }
 
         [Fact]
-        public async Task CancelWhileServerHolds()
+        public async Task SendAgainOrCancelWhileServerHolds()
         {
             var hold = new TaskCompletionSource<bool>();
             using (var server = new ReportListener(hold: hold.Task))
@@ -65,6 +65,10 @@ namespace GameOpsReporter.Tests
                 {
                     await Task.Delay(20);
                 }
+                // The send that a new Send cancels must not mark the new one CANCELED.
+                report.Send();
+                await Task.Delay(1000);
+                Assert.Equal(ReportState.SEND, report.State);
                 report.Cancel();
                 await ReportListener.WhileSending(report);
                 hold.SetResult(true);
