@@ -94,7 +94,6 @@ namespace GameOpsReporter
             {
                 try
                 {
-                    var fileInfo = new FileInfo(path);
                     var attachment = new DTO.AttachmentFile()
                     {
                         name = Path.GetFileName(path),
